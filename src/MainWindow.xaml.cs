@@ -84,18 +84,18 @@ namespace MepEnable
             {
                 FileInfo mywse = new System.IO.FileInfo("wse.dll");
                 // The helper ships as a .dll and is renamed to Wse.exe just long enough to run it.
-                // If this MoveTo throws (for example when Wse.exe already exists), the exception
-                // is unhandled and the restore below never runs.
+                // A Wse.exe left by an interrupted run is deleted first, as MoveTo throws on it.
+                File.Delete(mywse.Directory.FullName + @"\Wse.exe");
                 mywse.MoveTo(mywse.Directory.FullName + @"\Wse.exe");
                 // "ECHO 0 |" pipes an answer into any prompt the helper shows. This call blocks
                 // for up to 60 seconds, and the rename below can run while Wse.exe is still
                 // running after a timeout.
-                this.StartProcess(@"cmd.exe", @"/c ECHO 0 | Wse.exe /optin /auto");
+                bool completed = this.StartProcess(@"cmd.exe", @"/c ECHO 0 | Wse.exe /optin /auto");
                 // Restores the original name so the helper is found as "wse.dll" on the next run.
                 // The restored name is capitalised "Wse.dll", which matches the File.Exists check
                 // only because Windows file names are case-insensitive.
                 mywse.MoveTo(mywse.Directory.FullName + @"\Wse.dll");
-                label_message.Content = "Process Completed";
+                label_message.Content = completed ? "Process Completed" : "Process Failed";
             }
             else
             {
@@ -103,7 +103,7 @@ namespace MepEnable
             }
         }
 
-        private void StartProcess(string execFilename, string execArgu)
+        private bool StartProcess(string execFilename, string execArgu)
         {
             try
             {
@@ -148,11 +148,12 @@ namespace MepEnable
                     prInfoLogRunner.BeginOutputReadLine();
                     prInfoLogRunner.BeginErrorReadLine();
                 }
-                prInfoLogRunner.WaitForExit(60000);
+                return prInfoLogRunner.WaitForExit(60000);
             }
             catch (Exception ex)
             {
                 AddLog("[ERROR]: Failed to launch \"" + execFilename + "\" : " + ex.Message);
+                return false;
             }
         }
 
