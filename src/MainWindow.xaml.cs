@@ -41,7 +41,7 @@ namespace MepEnable
             InitializeComponent();
             this.Width = 500;
             this.Height = 200;
-            tbox_log.Visibility = System.Windows.Visibility.Hidden;
+            tbox_log.Visibility = Visibility.Hidden;
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -82,7 +82,7 @@ namespace MepEnable
 
             if (File.Exists("wse.dll"))
             {
-                FileInfo mywse = new System.IO.FileInfo("wse.dll");
+                FileInfo mywse = new FileInfo("wse.dll");
                 // The helper ships as a .dll and is renamed to Wse.exe just long enough to run it.
                 // A Wse.exe left by an interrupted run is deleted first, as MoveTo throws on it.
                 File.Delete(mywse.Directory.FullName + @"\Wse.exe");
